@@ -416,7 +416,7 @@ namespace RoR2
 
     public class TeamComponent : MonoBehaviour
     {
-        private static readonly List<TeamComponent>[] teamMembers = Enumerable.Range(0, 7).Select(team => new List<TeamComponent>()).ToArray();
+        private static readonly List<TeamComponent>[] teamMembers = Enumerable.Range(0, 6).Select(team => new List<TeamComponent>()).ToArray();
         private TeamIndex team = TeamIndex.None;
 
         /// <summary>Setting the team moves this member from its old team's list to the new one's.</summary>
