@@ -2,8 +2,9 @@
  * Keeps merged timed-buff entries on the server. The AddTimedBuffInternal postfix drops a new
  * entry that matches an earlier one in buff index, timer and total duration, and counts it in
  * extraStacks against the survivor. Because one entry may then stand for several stacks, the
- * prefixes on UpdateBuffs, ClearTimedBuffs and RemoveOldestTimedBuff skip the original methods and
- * remove each entry with all its stacks through RemoveStacks. Before CacheBuffs runs, every merged
+ * prefixes on UpdateBuffs and ClearTimedBuffs skip the original methods and remove each entry with
+ * all its stacks through RemoveStacks; the one on RemoveOldestTimedBuff removes a single stack,
+ * taking it from the entry's count while it has one. Before CacheBuffs runs, every merged
  * entry is expanded back into one copy per stack and its count is cleared. These prefixes keep
  * working while any count remains, even after the setting is switched off.
  */
@@ -76,7 +77,7 @@ namespace LagFix
             harmony.Patch(AccessTools.Method(bodyType, "ClearTimedBuffs", new[] { typeof(BuffIndex) }),
                 prefix: new HarmonyMethod(typeof(TimedBuffStacks), nameof(ClearTimedBuffsPrefix)));
 
-            // RemoveOldestTimedBuff — стаки одной записи снимаются вместе.
+            // RemoveOldestTimedBuff — снимается один стак: из объединённой записи — один из её стаков.
             harmony.Patch(AccessTools.Method(bodyType, "RemoveOldestTimedBuff", new[] { typeof(BuffIndex) }),
                 prefix: new HarmonyMethod(typeof(TimedBuffStacks), nameof(RemoveOldestPrefix)));
 
@@ -200,6 +201,15 @@ namespace LagFix
             if (bestIdx >= 0)
             {
                 var element = list[bestIdx];
+                int count;
+                if (extraStacks.TryGetValue(element, out count) && count > 0)
+                {
+                    // A merged entry gives up one absorbed stack and stays in the list.
+                    if (count > 1) extraStacks[element] = count - 1;
+                    else extraStacks.Remove(element);
+                    __instance.RemoveBuff(buffType);
+                    return false;
+                }
                 list.RemoveAt(bestIdx);
                 RemoveStacks(__instance, element);
             }

@@ -86,6 +86,9 @@ namespace LagFix.Tests
             body.AddTimedBuff(Slow, 5f);
             body.AddTimedBuff(Slow, 2f);
             body.RemoveOldestTimedBuff(Slow);
+            Assert.Equal(2, body.GetBuffCount(Slow));
+            Assert.Equal(2, body.timedBuffs.Count);
+            body.RemoveOldestTimedBuff(Slow);
             Assert.Equal(1, body.GetBuffCount(Slow));
             Assert.Equal(2f, Assert.Single(body.timedBuffs).timer);
 
