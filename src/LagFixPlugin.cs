@@ -88,8 +88,7 @@ namespace LagFix
                 "Планула: убрать звук лечения, который играет при каждом ударе по игроку (у хоста). Лечение остаётся.");
             TameBlackHoles = Config.Bind("Effects", "TameBlackHoles", true,
                 "«Чёрные дыры»: убирать слепящие вспышки, свет и искажение, оставляя кольцо и границу.");
-            BlackHoleNames = Config.Bind("Effects", "BlackHoleNames",
-                "ElementalRingVoidBlackHole,NullifierDeathBomb,VoidJailerDeathBomb,VoidMegaCrabDeathBomb,VoidDeathBomb,GravSphere",
+            BlackHoleNames = Config.Bind("Effects", "BlackHoleNames", BlackHole.DefaultNames,
                 "Части имён объектов, считающихся «чёрными дырами» (через запятую).");
             LogEffectNames = Config.Bind("Debug", "LogEffectNames", false,
                 "Писать в лог имена появляющихся эффектов и снарядов — чтобы найти, какой эффект добавить в BlackHoleNames.");
