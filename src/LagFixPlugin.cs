@@ -401,7 +401,7 @@ namespace LagFix
             budget.fired++;
             // The banked damage goes onto the next shot that is allowed. In the example above, the
             // first shot of the next window carries 10 + 30 = 40 damage.
-            fireProjectileInfo.damage = fireProjectileInfo.damage + budget.bankedDamage;
+            fireProjectileInfo.damage += budget.bankedDamage;
             budget.bankedDamage = 0f;
             return true;
         }
