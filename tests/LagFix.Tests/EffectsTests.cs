@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Text.RegularExpressions;
 using RoR2;
 using RoR2.Audio;
@@ -61,22 +60,6 @@ namespace LagFix.Tests
             }
         }
 
-        private static string Logged(Action action)
-        {
-            var log = new StringWriter();
-            TextWriter console = Console.Out;
-            Console.SetOut(log);
-            try
-            {
-                action();
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
-            return log.ToString();
-        }
-
         [Fact]
         public void LogEffectNamesLogsEveryEffectAndProjectileOnlyWhenOn()
         {
@@ -90,12 +73,12 @@ namespace LagFix.Tests
             using (Game.Set(LagFixPlugin.LogEffectNames, true))
             using (Game.Set(LagFixPlugin.EffectsPerSecond, 1))
             {
-                string log = Logged(spawn);
+                string log = Game.Logged(spawn);
                 Assert.Equal(2, Regex.Matches(log, "Эффект: Spark").Count);
                 Assert.Contains("Эффект: ExplosionEffect", log);
                 Assert.Contains("Снаряд: Bolt", log);
             }
-            Assert.Equal("", Logged(spawn));
+            Assert.Equal("", Game.Logged(spawn));
         }
 
         [Fact]

@@ -54,6 +54,23 @@ namespace LagFix.Tests
             return new Scope(() => UnityEngine.Networking.NetworkServer.active = true);
         }
 
+        /// <summary>Runs the action and returns what it wrote to the console.</summary>
+        public static string Logged(Action action)
+        {
+            var log = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(log);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return log.ToString();
+        }
+
         /// <summary>A character with a master on the player team and one hurt box.</summary>
         public static CharacterBody Body(out HurtBox hurtBox)
         {

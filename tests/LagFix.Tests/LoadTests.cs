@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -23,21 +22,17 @@ namespace LagFix.Tests
             // The next run reads the edited file and keeps the value in it.
             File.WriteAllText(path, text.Replace("ThornStackCap = 50", "ThornStackCap = 7"));
             harmony.UnpatchAll(LagFixPlugin.PluginGuid);
-            var log = new StringWriter();
-            TextWriter console = Console.Out;
-            Console.SetOut(log);
             try
             {
-                new GameObject("LagFix").AddComponent<LagFixPlugin>();
+                string log = Game.Logged(() => new GameObject("LagFix").AddComponent<LagFixPlugin>());
                 Assert.Equal(7, LagFixPlugin.ThornStackCap.Value);
                 Assert.Contains("ThornStackCap = 7", File.ReadAllText(path));
-                Assert.Contains("LagFix 1.4.0 loaded", log.ToString());
-                Assert.DoesNotContain("Не удалось пропатчить", log.ToString());
+                Assert.Contains("LagFix 1.4.0 loaded", log);
+                Assert.DoesNotContain("Не удалось пропатчить", log);
                 Assert.Equal(24, harmony.GetPatchedMethods().Count());
             }
             finally
             {
-                Console.SetOut(console);
                 LagFixPlugin.ThornStackCap.Value = 50;
             }
         }
