@@ -75,7 +75,7 @@ namespace LagFix.Tests
         }
 
         [Fact]
-        public void MergeTimedBuffStacksRemovesMergedEntriesWholeAndExpandsThemForTheCache()
+        public void MergeTimedBuffStacksClearsMergedEntriesWholeTakesOneStackOffTheOldestAndExpandsThemForTheCache()
         {
             body.AddTimedBuff(Slow, 2f);
             body.AddTimedBuff(Slow, 2f);
